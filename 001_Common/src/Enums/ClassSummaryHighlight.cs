@@ -1,0 +1,11 @@
+namespace Common.Enums
+{
+    /// <summary>
+    /// Which metric a class summary highlights.
+    /// </summary>
+    public enum ClassSummaryHighlight
+    {
+        AverageEffort,
+        Meps,
+    }
+}

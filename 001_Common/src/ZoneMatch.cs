@@ -37,7 +37,7 @@ namespace Common
             return returnList;
         }
 
-        public static List<ZoneMatchDetail> GetZoneMatchClasses(int parentIndex)
+        public static List<ZoneMatchDetail> GetZoneMatchClasses(int parentIndex = -1)
         {
             List<ZoneMatchDetail> returnList = new List<ZoneMatchDetail>();
             FileInfo file = new FileInfo(Config.ClassDataPath + "\\classes.json");

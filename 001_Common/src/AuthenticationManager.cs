@@ -13,7 +13,7 @@ namespace Common
 
         public void SaveOwnerPassword(string password)
         {
-            string hashedPassword = HashPassword(password);
+            string hashedPassword = HashPassword(Utilities.MD5(password));
             Settings.SaveSetting(Settings.SettingsType.OwnerPassword, hashedPassword);
         }
 

@@ -687,6 +687,7 @@ namespace Common
                             if (int.TryParse(json[1], out stat))
                             {
                                 string newDataJson = "{\"status\":" + stat.ToString() + ",\"beltNumber\":" + beltNum.ToString() + "}";
+                                dataRequest.Data = newDataJson;
                                 response.Content = GetLocalData(Structures.RequestType.FunctionChangeBeltStatus, dataRequest);
                             }
                         }

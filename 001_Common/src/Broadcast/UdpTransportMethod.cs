@@ -4,7 +4,7 @@ using System.Net.Sockets;
 
 namespace Common.Broadcast
 {
-    class UdpTransportMethod : TransportMethod
+    public class UdpTransportMethod : TransportMethod
     {
         private int port;
         private UdpClient udpClient;

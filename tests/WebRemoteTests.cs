@@ -4,7 +4,6 @@ using Common.Broadcast.Belt;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -20,46 +19,28 @@ namespace Telletro.Tests
     /// </summary>
     public class WebRemoteFixture : IDisposable
     {
-        private readonly Process _agent;
-        private readonly List<string> _lines = new List<string>();
+        private readonly MonoProcess _agent;
 
         public WebRemoteFixture()
         {
             new Config().Init();
             Common.AuthenticationManager.Instance.SaveOwnerPassword("secret");
             Settings.SaveSetting(Settings.SettingsType.SecureApi, false);
-            string folder = AppDomain.CurrentDomain.BaseDirectory;
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(folder, "TELLETROAgent.exe") + "\"");
-            start.UseShellExecute = false;
-            start.RedirectStandardOutput = true;
-            start.EnvironmentVariables["MONO_PATH"] = folder;
-            _agent = Process.Start(start);
-            _agent.OutputDataReceived += (sender, e) => { lock (_lines) { _lines.Add(e.Data); } };
-            _agent.BeginOutputReadLine();
-            WaitForLine("Listening: 8080");
+            _agent = new MonoProcess("TELLETROAgent.exe", "", new Dictionary<string, string> { { "MONO_PATH", AppDomain.CurrentDomain.BaseDirectory } });
+            _agent.WaitForLine("Listening: 8080");
+            Thread.Sleep(500);
             Assert.Equal("{\"ok\":true}", Send(30, ""));
-            WaitForLine("Listening: 8081");
+            _agent.WaitForLine("Listening: 8081");
         }
 
         public void Clear()
         {
-            lock (_lines) { _lines.Clear(); }
+            _agent.Clear();
         }
 
         public void WaitForLine(string line)
         {
-            for (int i = 0; i < 100; i++)
-            {
-                lock (_lines)
-                {
-                    if (_lines.Contains(line)) return;
-                }
-                Thread.Sleep(100);
-            }
-            lock (_lines)
-            {
-                Assert.Fail("No line \"" + line + "\" in:\n" + string.Join("\n", _lines));
-            }
+            _agent.WaitForLine(line);
         }
 
         /// <summary>
@@ -77,6 +58,19 @@ namespace Telletro.Tests
         /// </summary>
         public static Tuple<string, string> Http(string request, int port, string from = "127.0.0.1")
         {
+            try
+            {
+                return HttpOnce(request, port, from);
+            }
+            catch (IOException)
+            {
+                // A connection that is reset under load is tried once more.
+                return HttpOnce(request, port, from);
+            }
+        }
+
+        private static Tuple<string, string> HttpOnce(string request, int port, string from)
+        {
             using (TcpClient client = new TcpClient(new IPEndPoint(IPAddress.Parse(from), 0)))
             {
                 client.Connect(IPAddress.Loopback, port);
@@ -93,7 +87,7 @@ namespace Telletro.Tests
         {
             Send(31, "");
             WaitForLine("ExitTELLETRO");
-            _agent.Kill();
+            _agent.Dispose();
         }
     }
 

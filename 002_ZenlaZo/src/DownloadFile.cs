@@ -59,9 +59,8 @@ namespace ZenlaZo
             if (targetSize + 1048576 > space) // 1MB buffer - why not
             {
                 e.Error = "Insufficient Space On Drive (" + space + " free, " + targetSize + " required)";
-                // Reporting insufficient space does not return, so the download thread below still
-                // starts and OnDownloadCompleted can be raised a second time for the same call.
                 OnDownloadCompleted(e);
+                return;
             }
             else
             {

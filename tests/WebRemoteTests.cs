@@ -58,19 +58,6 @@ namespace Telletro.Tests
         /// </summary>
         public static Tuple<string, string> Http(string request, int port, string from = "127.0.0.1")
         {
-            try
-            {
-                return HttpOnce(request, port, from);
-            }
-            catch (IOException)
-            {
-                // A connection that is reset under load is tried once more.
-                return HttpOnce(request, port, from);
-            }
-        }
-
-        private static Tuple<string, string> HttpOnce(string request, int port, string from)
-        {
             using (TcpClient client = new TcpClient(new IPEndPoint(IPAddress.Parse(from), 0)))
             {
                 client.Connect(IPAddress.Loopback, port);
@@ -273,7 +260,14 @@ namespace Telletro.Tests
 
             Assert.Equal(listener.BeltJSON, WebRemoteFixture.Http("GET /anything HTTP/1.1\r\n\r\n", 8083).Item2);
             listener.Close();
-            WebRemoteFixture.Http("GET / HTTP/1.1\r\n\r\n", 8083);
+            try
+            {
+                // The loop may already have seen Close; else this request lets it end.
+                WebRemoteFixture.Http("GET / HTTP/1.1\r\n\r\n", 8083);
+            }
+            catch (Exception e) when (e is SocketException || e is IOException)
+            {
+            }
         }
     }
 }

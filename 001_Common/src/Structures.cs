@@ -1928,7 +1928,7 @@ namespace Common {
 				FileInfo jsonFile = new FileInfo(Config.SoftwarePath + "\\Content\\OnDemandVideo\\videos.json");
 				if (jsonFile.Exists) {
 					try {
-						string jsonString = new System.IO.StreamReader(jsonFile.FullName).ReadToEnd();
+						string jsonString = System.IO.File.ReadAllText(jsonFile.FullName);
 						DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(Structures.OnDemandVideos));
 						var s = Utilities.GenerateStreamFromString(jsonString);
 						Structures.OnDemandVideos videos = (Structures.OnDemandVideos)ser.ReadObject(s);

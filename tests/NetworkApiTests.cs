@@ -51,9 +51,10 @@ namespace Telletro.Tests
 
             Assert.Equal("GET", _server.Request.HttpMethod);
             Assert.Equal("/software/connection_test", _server.Request.Url.PathAndQuery);
-            Assert.Equal("Basic: dXNlcjpwYXNz", _server.Request.Headers["Authorization"]);
+            Assert.Equal("Basic dXNlcjpwYXNz", _server.Request.Headers["Authorization"]);
             Assert.True(result.IsOk);
             Assert.IsType<NullResponseBody>(result.Value);
+            Assert.Same(NotificationServer.Instance.HttpClient, NotificationServer.Instance.HttpClient);
         }
 
         [Fact]

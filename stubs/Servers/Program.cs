@@ -65,7 +65,7 @@ namespace Servers
             Uri uri = new Uri(new Uri("http://" + (headers.ContainsKey("Host") ? headers["Host"] : "localhost") + "/"), requestLine[1]);
             string path = Uri.UnescapeDataString(uri.AbsolutePath);
             string authorization = headers.ContainsKey("Authorization") ? headers["Authorization"] : "";
-            bool authorized = authorization.StartsWith("Basic") && authorization.EndsWith(" " + _credentials);
+            bool authorized = authorization == "Basic " + _credentials;
             string stored = _dataFolder + "/" + path.Trim('/') + (uri.Query.Length > 1 ? "/" + Uri.UnescapeDataString(uri.Query.Substring(1)) : "") + ".json";
             Console.WriteLine(method + " " + uri);
 

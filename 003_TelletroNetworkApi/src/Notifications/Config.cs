@@ -16,9 +16,9 @@ namespace Telletro.NetworkApi.Notifications
         public string Host { get; set; }
 
         /// <summary>
-        /// Each read returns a new client.
+        /// One client serves every request, so its connections are reused.
         /// </summary>
-        public HttpClient HttpClient => new HttpClient();
+        public HttpClient HttpClient { get; } = new HttpClient();
 
         /// <summary>
         /// A new dictionary is built on every read, so changes made by callers are not kept.
@@ -36,8 +36,8 @@ namespace Telletro.NetworkApi.Notifications
             Host = host;
             string authPair = username + ":" + password;
             string base64Encoded = Convert.ToBase64String(Encoding.UTF8.GetBytes(authPair));
-            // The header value is "Basic: " followed by the base64 of "username:password".
-            this.authorization = "Basic: " + base64Encoded;
+            // The header value is "Basic " followed by the base64 of "username:password".
+            this.authorization = "Basic " + base64Encoded;
             this.IsConfigured = true;
         }
 

@@ -7,10 +7,9 @@ namespace Telletro.NetworkApi.TelletroNew.Configs
     {
         public string Host => "https://dev-api.service.example";
         /// <summary>
-        /// Each read of this property builds a new HttpClient, so callers get a separate instance
-        /// every time.
+        /// One HttpClient serves every request, so its connections are reused.
         /// </summary>
-        public HttpClient HttpClient => new HttpClient();
+        public HttpClient HttpClient { get; } = new HttpClient();
         /// <summary>
         /// Each read returns a new empty dictionary, so entries added to it are not kept for the
         /// next read.

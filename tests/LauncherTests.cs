@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using Launcher = ZenlaZo;
 
@@ -117,6 +118,26 @@ namespace Telletro.Tests
             Thread.Sleep(1000);
 
             Assert.StartsWith("Insufficient Space On Drive", Assert.Single(completed).Error);
+        }
+
+        [Fact]
+        public void CloseEndsProgramsThatIgnoreTheCloseRequests()
+        {
+            // Programs under the display's and the agent's names that ignore every close request.
+            List<Process> programs = new[] { "TELLETRO2", "TELLETROAgent" }.Select(name =>
+            {
+                string program = Path.Combine(Path.GetTempPath(), name);
+                File.Delete(program);
+                File.Copy("/bin/sh", program);
+                return Process.Start(new ProcessStartInfo(program, "-c \"trap '' TERM; sleep 60\"") { UseShellExecute = false });
+            }).ToList();
+
+            Assert.True(Task.Run(() =>
+            {
+                Assert.True(Launcher.Utilities.CloseTELLETRO());
+                Launcher.Utilities.CloseRemote();
+            }).Wait(30000));
+            Assert.All(programs, program => Assert.True(program.HasExited));
         }
 
         [Fact]

@@ -107,11 +107,17 @@ namespace ZenlaZo
                     // Get the response back from the HTTP request
                     Console.WriteLine(uri.ToString());
                     WebResponse response = http.GetResponse();
-                    // Append is used whenever a size is given, which is what lets a resumed media
-                    // file grow in place; when targetSize is -1, Create truncates instead.
+                    // Append is used whenever a size is given and the server sent the requested
+                    // range, which is what lets a resumed media file grow in place; when targetSize
+                    // is -1, or the whole file comes back, Create truncates instead.
                     FileMode mode = FileMode.Append;
                     if (targetSize == -1)
                         mode = FileMode.Create;
+                    if (((HttpWebResponse)response).StatusCode != HttpStatusCode.PartialContent)
+                    {
+                        mode = FileMode.Create;
+                        start = 0;
+                    }
 
                     using (FileStream writer = new FileStream(filePath, mode))
                     {
@@ -120,13 +126,11 @@ namespace ZenlaZo
                             // Read chunks of the file in 16 KB segments and write them to disk
                             byte[] buffer = new byte[16384];
                             int read = 1;
-                            int current = 0;
+                            long current = 0;
                             int i = 0;
                             while (read > 0)
                             {
                                 read = rf.Read(buffer, 0, buffer.Length);
-                                // The count is an int, so a single request longer than about 2 GB
-                                // would overflow it.
                                 current += read;
                                 writer.Write(buffer, 0, read);
                                 writer.Flush();

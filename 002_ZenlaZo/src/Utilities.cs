@@ -63,8 +63,8 @@ namespace ZenlaZo
             }
         }
         /// <summary>
-        /// Each agent gets up to 10 close requests 500 ms apart, about 5 s, then the lookup runs
-        /// again. This returns only after a lookup finds no process with that name.
+        /// Each agent gets up to 10 close requests 500 ms apart, about 5 s, and is then killed; the
+        /// lookup runs again. This returns only after a lookup finds no process with that name.
         /// </summary>
         internal static void CloseRemote()
         {
@@ -85,10 +85,14 @@ namespace ZenlaZo
                     processes[i].CloseMainWindow();
                     counter++;
                 }
+                if (!processes[i].HasExited)
+                {
+                    processes[i].Kill();
+                    processes[i].WaitForExit();
+                }
             }
 
-            // Another pass picks up processes that ignored the requests or started in the
-            // meantime.
+            // Another pass picks up processes that are still ending or started in the meantime.
             if (processes.Length != 0)
             { CloseRemote(); }
 
@@ -120,6 +124,11 @@ namespace ZenlaZo
                     Thread.Sleep(500);
                     processes[i].CloseMainWindow();
                     counter++;
+                }
+                if (!processes[i].HasExited)
+                {
+                    processes[i].Kill();
+                    processes[i].WaitForExit();
                 }
             }
             Console.WriteLine("TELLETRO Closed");
@@ -272,7 +281,7 @@ namespace ZenlaZo
         {
             foreach (var item in DriveInfo.GetDrives())
             {
-                if (item.DriveType == DriveType.Removable && item.VolumeLabel.ToLower() == "telletro")
+                if (item.DriveType == DriveType.Removable && item.IsReady && item.VolumeLabel.ToLower() == "telletro")
                 {
                     return item.Name;
                 }

@@ -22,7 +22,7 @@ namespace Telletro.Tests
         [Fact]
         public void AssignGroupsDropsEntriesWithoutAGroupAndLooksBeltsUp()
         {
-            AssignGroupsRequest request = new AssignGroupsRequest("1:5,6 2:7,x 0:9 x:10 3:abc");
+            AssignGroupsRequest request = new AssignGroupsRequest("1:5,6 2:7,x 0:9 x:10 3:abc 4");
 
             Assert.Equal(1, request.GroupForBelt(6));
             Assert.Equal(2, request.GroupForBelt(7));
@@ -167,12 +167,14 @@ namespace Telletro.Tests
             notification.Password = "";
             Assert.False(notification.IsValid);
             Assert.Null(NotificationConfig.FromSettingsString("{broken"));
+            Assert.True(NotificationConfig.FromSettingsString("{\"host\":\"http://studio\",\"password\":\"p\",\"user_name\":\"u\"}").IsValid);
 
             ZoomConfig zoom = ZoomConfig.FromSettingsString(new ZoomConfig { ClientId = "id", ClientSecret = "secret" }.ToSettingsString());
             Assert.Equal("secret", zoom.ClientSecret);
             Assert.True(zoom.IsValid);
             Assert.False(new ZoomConfig { ClientId = "id" }.IsValid);
             Assert.Null(ZoomConfig.FromSettingsString("{broken"));
+            Assert.Equal("secret", ZoomConfig.FromSettingsString("{\"client_id\":\"id\",\"client_secret\":\"secret\"}").ClientSecret);
         }
 
         [Fact]
@@ -181,14 +183,24 @@ namespace Telletro.Tests
             string[] parts = new ZoomConfig { ClientId = "id", ClientSecret = "secret" }.AuthenticationJwt.Split('.');
 
             Assert.Equal(3, parts.Length);
-            Assert.Equal("{\"alg\":\"HS256\",\"typ\":\"JWT\"}", Encoding.UTF8.GetString(Convert.FromBase64String(parts[0])));
-            JObject payload = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(parts[1])));
+            Assert.Equal("{\"alg\":\"HS256\",\"typ\":\"JWT\"}", Encoding.UTF8.GetString(FromBase64Url(parts[0])));
+            JObject payload = JObject.Parse(Encoding.UTF8.GetString(FromBase64Url(parts[1])));
             Assert.Equal("id", (string)payload["sdkKey"]);
             Assert.Equal("id", (string)payload["appKey"]);
             Assert.Equal(172800, (long)payload["exp"] - (long)payload["iat"]);
             Assert.Equal((long)payload["exp"], (long)payload["tokenExp"]);
             Assert.InRange((long)payload["iat"], DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 5, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
-            Assert.Equal(Convert.ToBase64String(new HMACSHA256(Encoding.UTF8.GetBytes("secret")).ComputeHash(Encoding.UTF8.GetBytes(parts[0] + "." + parts[1]))), parts[2]);
+            Assert.Equal(new HMACSHA256(Encoding.UTF8.GetBytes("secret")).ComputeHash(Encoding.UTF8.GetBytes(parts[0] + "." + parts[1])), FromBase64Url(parts[2]));
+        }
+
+        /// <summary>
+        /// Each part of a JWT is base64url text without padding.
+        /// </summary>
+        private static byte[] FromBase64Url(string part)
+        {
+            Assert.DoesNotMatch("[+/=]", part);
+            string base64 = part.Replace('-', '+').Replace('_', '/');
+            return Convert.FromBase64String(base64.PadRight(base64.Length + (4 - base64.Length % 4) % 4, '='));
         }
 
         [Fact]

@@ -1,8 +1,10 @@
 using Common;
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Telletro.Tests
@@ -105,6 +107,23 @@ namespace Telletro.Tests
             Assert.Equal(2, remotes.Remotes.Count);
             Assert.Contains("Studio &lt;1&gt;", remotes.ToWebRemoteResponse());
             Assert.Equal("Studio <1>", remotes.Remotes[0].ConsoleName);
+
+            // East of UTC a remote's default Received date cannot be written, so every try fails.
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                remotes.Remotes.Add(new Structures.RemoteDetails());
+                Task<string> json = Task.Run(() => remotes.ToString());
+                Assert.True(json.Wait(10000));
+                Assert.Equal("", json.Result);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]

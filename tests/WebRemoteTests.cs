@@ -54,17 +54,28 @@ namespace Telletro.Tests
         }
 
         /// <summary>
-        /// One request from the given local address; gives the status line and the body.
+        /// One request from the given local address, with the late part sent 300 ms after the
+        /// rest; gives the status line and the body, or two empty strings when nothing came back.
         /// </summary>
-        public static Tuple<string, string> Http(string request, int port, string from = "127.0.0.1")
+        public static Tuple<string, string> Http(string request, int port, string from = "127.0.0.1", string late = "")
         {
             using (TcpClient client = new TcpClient(new IPEndPoint(IPAddress.Parse(from), 0)))
             {
                 client.Connect(IPAddress.Loopback, port);
+                client.ReceiveTimeout = 10000;
                 NetworkStream stream = client.GetStream();
                 byte[] bytes = Encoding.ASCII.GetBytes(request);
                 stream.Write(bytes, 0, bytes.Length);
+                if (late != "")
+                {
+                    Thread.Sleep(300);
+                    stream.Write(Encoding.ASCII.GetBytes(late), 0, late.Length);
+                }
                 string response = new StreamReader(stream).ReadToEnd();
+                if (response == "")
+                {
+                    return Tuple.Create("", "");
+                }
                 int split = response.IndexOf("\n\n");
                 return Tuple.Create(response.Substring(0, response.IndexOf('\n')), response.Substring(split + 2));
             }
@@ -109,6 +120,7 @@ namespace Telletro.Tests
             Assert.Equal("HTTP/1.1 200 OK", index.Item1);
             Assert.Contains("<title>Remote</title>", index.Item2);
             Assert.Equal("HTTP/1.1 404 Not Found", missing.Item1);
+            Assert.Equal("HTTP/1.1 404 Not Found", WebRemoteFixture.Http("GET /missing.htm?POST=json HTTP/1.1\r\n\r\n", 8080).Item1);
         }
 
         [Fact]
@@ -166,6 +178,9 @@ namespace Telletro.Tests
             Assert.Equal("Front desk", new Settings().GetSetting(Settings.SettingsType.ConsoleName));
             _remote.WaitForLine("SettingChanged ConsoleName Front desk");
             _remote.WaitForLine("ReloadSettings");
+
+            Assert.Equal("", WebRemoteFixture.Send(5, "{\"key\":2,\"value\":\"Guest\"}", "", "127.0.0.3"));
+            Assert.Equal("Front desk", new Settings().GetSetting(Settings.SettingsType.ConsoleName));
         }
 
         [Fact]
@@ -196,12 +211,26 @@ namespace Telletro.Tests
         }
 
         [Fact]
+        public void BodyThatArrivesAfterTheHeadersIsAwaited()
+        {
+            string body = "json=" + Uri.EscapeDataString("{\"t\":18,\"d\":\"4321\",\"p\":\"\"}");
+
+            Tuple<string, string> answer = WebRemoteFixture.Http("POST / HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: " + body.Length + "\r\n\r\n", 8080, late: body);
+
+            Assert.Equal("{\"ok\":true}", answer.Item2);
+            _remote.WaitForLine("ToggleBelt 4321");
+        }
+
+        [Fact]
         public void ClassListsCarryTheirMepsAndEveryClassForTheApi()
         {
             File.WriteAllText(Config.ClassDataPath + "\\classes.json", "{\"classes\":[" +
                 "{\"guid\":\"c1\",\"name\":\"Climb\",\"duration\":600,\"dir\":0,\"lines\":[{\"zone\":1,\"start\":0},{\"zone\":3,\"start\":300}]}," +
                 "{\"guid\":\"c2\",\"name\":\"Sprint\",\"duration\":120,\"dir\":1,\"lines\":[{\"zone\":4,\"start\":0}]}]}");
             File.WriteAllText(Config.ClassDataPath + "\\directories.json", "{\"directories\":[{\"index\":1,\"parentIndex\":0,\"name\":\"Intervals\"}]}");
+
+            // A request that fails gets no answer, and the server goes on serving.
+            Assert.Equal("", WebRemoteFixture.Send(10, "first"));
 
             string classes = WebRemoteFixture.Send(10, "0");
             Assert.Contains("\"Meps\":20", classes);

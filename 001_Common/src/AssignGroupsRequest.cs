@@ -6,7 +6,7 @@ namespace Common
 {
     /// <summary>
     /// Parses space-separated "group:belt,belt" entries into a belt-to-group lookup; entries whose
-    /// group number is below 1 or unparsable are dropped.
+    /// group number is below 1 or unparsable, or that have no colon, are dropped.
     /// </summary>
     public class AssignGroupsRequest
     {
@@ -59,13 +59,11 @@ namespace Common
         {
             string[] split = data.Split(':');
             int groupNumber = (int)ParseNumber(split.ElementAtOrDefault(0));
-            if (groupNumber < 1)
+            if (groupNumber < 1 || split.Length < 2)
             {
                 return null;
             }
 
-            // An entry with no colon gives a null second element here, and calling Split on it
-            // throws.
             List<long> belts = split.ElementAtOrDefault(1)
                 .Split(',')
                 .Select(ParseNumber)

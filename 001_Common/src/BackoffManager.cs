@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 
 namespace Common
 {
@@ -14,7 +15,7 @@ namespace Common
     }
 
     /// <summary>
-    /// Spaces retries with Environment.TickCount milliseconds: failures double the delay up to
+    /// Spaces retries with TickCount milliseconds: failures double the delay up to
     /// maximumDelay, successes shrink it by a quarter down to initialDelay.
     /// </summary>
     public class BackoffManager
@@ -22,6 +23,12 @@ namespace Common
         private long _currentBackoff;
         private long _lastAttempt;
         private BackoffInfo _backoffInfo;
+
+        /// <summary>
+        /// Milliseconds of the monotonic clock as a long, which does not wrap after 24.9 days as
+        /// Environment.TickCount does.
+        /// </summary>
+        private static long TickCount { get { return Stopwatch.GetTimestamp() / (Stopwatch.Frequency / 1000); } }
 
         public BackoffManager(BackoffInfo backoffInfo)
         {
@@ -40,7 +47,7 @@ namespace Common
         public bool ShouldAttempt()
         {
             long allowedRequestTime = _lastAttempt + _currentBackoff;
-            long now = Environment.TickCount;
+            long now = TickCount;
             return now >= allowedRequestTime;
         }
 
@@ -49,33 +56,33 @@ namespace Common
             // Example: initial 1000, max 8000 gives delays 2000, 4000, 8000, 8000 after successive
             // failures.
             _currentBackoff = Math.Min(_backoffInfo.maximumDelay, _currentBackoff * 2);
-            _lastAttempt = Environment.TickCount;
+            _lastAttempt = TickCount;
         }
 
         public void AttemptSucceeded()
         {
 			// Example: 8000 falls to 6000, then 4500, stopping at initialDelay.
 			_currentBackoff = Math.Max(_backoffInfo.initialDelay, (_currentBackoff * 3) / 4);
-            _lastAttempt = Environment.TickCount;
+            _lastAttempt = TickCount;
         }
 
         public void AllowRetryIn(long millis)
         {
             _currentBackoff = millis;
-            _lastAttempt = Environment.TickCount;
+            _lastAttempt = TickCount;
         }
 
         public DateTime NextAllowedDate { get { 
 			return DateTime.Now.AddMilliseconds(MillisUntilNextAllowedRequest); } }
 
         /// <summary>
-        /// Negative when a retry is already allowed; right after construction or Reset, adding to
-        /// Int64.MinValue overflows and the cast gives a meaningless int.
+        /// Negative when a retry is already allowed. No attempt since construction or Reset, or one
+        /// longer ago than Int32.MaxValue milliseconds, counts as that long ago, so the int fits.
         /// </summary>
         public int MillisUntilNextAllowedRequest { get
             {
-				long currentTick = Environment.TickCount;
-				return (int)(_lastAttempt + _currentBackoff - currentTick);
+				long currentTick = TickCount;
+				return (int)(Math.Max(_lastAttempt, currentTick - Int32.MaxValue) + _currentBackoff - currentTick);
             }
         }
     }

@@ -133,6 +133,10 @@ namespace Common
                     @file.Modified = DateTime.Now;
                     SendData(socket, data, @file);
                 }
+                else
+                {
+                    socket.Close();
+                }
             }
             listener.Stop();
         }
@@ -172,7 +176,8 @@ namespace Common
                     {
                         socket.Close();
                     }
-                    while ((i != 0) || ((data.IndexOf("POST") > 0) && (data.IndexOf("json") > 0)))
+                    // A POST whose json body has not arrived yet waits up to a second for it.
+                    while ((i != 0) || ((data.IndexOf("POST") == 0) && (data.IndexOf("\njson") < 0) && socket.Client.Poll(1000000, SelectMode.SelectRead) && stream.DataAvailable))
                     {
                         Thread.Sleep(100);
                         data = data + Encoding.ASCII.GetString(bytes, 0, i);
@@ -184,20 +189,32 @@ namespace Common
                     }
                     if (data != "")
                     {
-                        Structures.ResponseBreakdown file;
-                        Structures.DataRequest dataRequest = GetQueryString(data);
-                        dataRequest = GetQueryString(data);
-                        if (dataRequest.Type == Structures.RequestType.None)
+                        try
                         {
-                            file = GetFile(data, _sessions.IsClientLoggedIn(socket.Client));
-                            getPage(ref file);
+                            Structures.ResponseBreakdown file;
+                            Structures.DataRequest dataRequest = GetQueryString(data);
+                            dataRequest = GetQueryString(data);
+                            if (dataRequest.Type == Structures.RequestType.None)
+                            {
+                                file = GetFile(data, _sessions.IsClientLoggedIn(socket.Client));
+                                getPage(ref file);
+                            }
+                            else
+                            {
+                                file = new Structures.ResponseBreakdown();
+                                GetData(ref @file, dataRequest, socket.Client);
+                            }
+                            SendData(socket, data, @file);
                         }
-                        else
+                        catch (Exception ex)
                         {
-                            file = new Structures.ResponseBreakdown();
-                            GetData(ref @file, dataRequest, socket.Client);
+                            Console.WriteLine("Request failed: " + ex.Message);
+                            socket.Close();
                         }
-                        SendData(socket, data, @file);
+                    }
+                    else
+                    {
+                        socket.Close();
                     }
                 }
                 listener.Stop();
@@ -419,11 +436,14 @@ namespace Common
                     break;
 
                 case Structures.RequestType.SetSetting:
-                    response.Content = SaveSettingChange(dataRequest.Data);
-                    GetLocalData(Structures.RequestType.FunctionReloadSettings, dataRequest);
-                    if (ReloadSettings != null)
+                    if (_sessions.IsClientLoggedIn(socket) == Structures.AdminLevel.Owner)
                     {
-                        ReloadSettings();
+                        response.Content = SaveSettingChange(dataRequest.Data);
+                        GetLocalData(Structures.RequestType.FunctionReloadSettings, dataRequest);
+                        if (ReloadSettings != null)
+                        {
+                            ReloadSettings();
+                        }
                     }
                     break;
 
@@ -1085,8 +1105,8 @@ namespace Common
             string start = "HTTP/1.1 " + file.StatusCode + Environment.NewLine;
             start = start + "Content-Type: " + file.ContentType + "; charset=utf-8" + Environment.NewLine;
             start = start + "Cache-Control: no-cache" + Environment.NewLine;
-            start = start + "Expires: " + DateTime.Now.AddMinutes(10).ToString("F") + " UTC" + Environment.NewLine;
-            start = start + "Last-Modified: " + file.Modified.ToString("F") + " UTC" + Environment.NewLine;
+            start = start + "Expires: " + DateTime.UtcNow.AddMinutes(10).ToString("F") + " UTC" + Environment.NewLine;
+            start = start + "Last-Modified: " + file.Modified.ToUniversalTime().ToString("F") + " UTC" + Environment.NewLine;
             start = start + "Connection: keep-alive" + Environment.NewLine;
             start = start + "Access-Control-Allow-Origin: *" + Environment.NewLine;
             byte[] bytes = new byte[] { };

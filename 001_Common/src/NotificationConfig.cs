@@ -7,6 +7,7 @@ using System.Text;
 
 namespace Common
 {
+    [DataContract]
     public class NotificationConfig
     {
         [DataMember(Name = "user_name")]

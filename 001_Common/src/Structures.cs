@@ -1743,10 +1743,12 @@ namespace Common {
 		[Serializable]
 		public class RemoteDetailsArray {
 			public List<RemoteDetails> Remotes = new List<RemoteDetails>();
+			[NonSerialized]
+			private int _failedAttempts;
 
 			public override string ToString() {
-				// If serialising fails, this waits 100 ms and retries by calling itself again,
-				// with no limit on the retries.
+				// If serialising fails, this waits 100 ms and retries by calling itself again;
+				// every tenth failure gives "" instead, for which the Listener sends its empty list.
 				try {
 					MemoryStream stream = new MemoryStream();
 					DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(RemoteDetailsArray));
@@ -1757,7 +1759,7 @@ namespace Common {
 				} catch (Exception ex) {
 					Console.WriteLine("RemoteDetailsArray: " + ex.Message);
 					System.Threading.Thread.Sleep(100);
-					return this.ToString();
+					return ++_failedAttempts % 10 == 0 ? "" : this.ToString();
 				}
 			}
 			/// <summary>

@@ -449,7 +449,7 @@ namespace Common
 
                 foreach (DriveInfo d in DriveInfo.GetDrives())
                 {
-                    if (d.VolumeLabel.ToLower() == "telletro" && d.RootDirectory.GetDirectories("Videos").Length > 0)
+                    if (d.IsReady && d.VolumeLabel.ToLower() == "telletro" && d.RootDirectory.GetDirectories("Videos").Length > 0)
                     {
                         return d.Name;
                     }

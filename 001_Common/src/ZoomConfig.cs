@@ -31,6 +31,7 @@ namespace Common
         [JsonProperty("tokenExp")] public long TokenExpiration { get; set; }
     }
 
+    [DataContract]
     public class ZoomConfig
     {
         [DataMember(Name = "client_id")]
@@ -78,10 +79,10 @@ namespace Common
                     TokenExpiration = expiration
                 };
 
-                // Token layout is base64(header) "." base64(payload) "." base64(HMAC-SHA256 of the
-                // first two parts, keyed with ClientSecret).
-                string base64Header = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(header)));
-                string base64Payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(payload)));
+                // Token layout is base64url(header) "." base64url(payload) "." base64url(HMAC-SHA256
+                // of the first two parts, keyed with ClientSecret), each without padding.
+                string base64Header = Base64Url(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(header)));
+                string base64Payload = Base64Url(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(payload)));
                 string headerAndPayloadBase64 = base64Header + "." + base64Payload;
 
                 // The signature covers the exact header-and-payload text including the dot, so the
@@ -93,10 +94,15 @@ namespace Common
                 using (HMACSHA256 hmac = new HMACSHA256(key))
                 {
                     byte[] hash = hmac.ComputeHash(data);
-                    headerAndPayloadHMac = Convert.ToBase64String(hash);
+                    headerAndPayloadHMac = Base64Url(hash);
                 }
                 return headerAndPayloadBase64 + "." + headerAndPayloadHMac;
             }
+        }
+
+        private static string Base64Url(byte[] bytes)
+        {
+            return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         }
 
         public static readonly string FilePath = Config.SettingsPath + @"\zoom.json";

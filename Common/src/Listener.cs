@@ -27,7 +27,7 @@ namespace Common
         public Structures.RemoteDetailsArray RemoteArray = new Structures.RemoteDetailsArray();
         private string _sdCard = "";
         private int _beltRequestCount;
-        private Structures.OnDemandVideos _o = null;
+        private Structures.OnDemandVideos _onDemandVideos = null;
 
         public event ChangePlayStateEventHandler ChangePlayState;
 
@@ -127,11 +127,11 @@ namespace Common
                 }
                 if (data != "")
                 {
-                    Structures.ResponseBreakdown @file = new Structures.ResponseBreakdown();
-                    @file.Content = BeltJSON;
-                    @file.StatusCode = "200 OK";
-                    @file.Modified = DateTime.Now;
-                    SendData(socket, data, @file);
+                    Structures.ResponseBreakdown file = new Structures.ResponseBreakdown();
+                    file.Content = BeltJSON;
+                    file.StatusCode = "200 OK";
+                    file.Modified = DateTime.Now;
+                    SendData(socket, data, file);
                 }
                 else
                 {
@@ -193,7 +193,6 @@ namespace Common
                         {
                             Structures.ResponseBreakdown file;
                             Structures.DataRequest dataRequest = GetQueryString(data);
-                            dataRequest = GetQueryString(data);
                             if (dataRequest.Type == Structures.RequestType.None)
                             {
                                 file = GetFile(data, _sessions.IsClientLoggedIn(socket.Client));
@@ -202,9 +201,9 @@ namespace Common
                             else
                             {
                                 file = new Structures.ResponseBreakdown();
-                                GetData(ref @file, dataRequest, socket.Client);
+                                GetData(ref file, dataRequest, socket.Client);
                             }
-                            SendData(socket, data, @file);
+                            SendData(socket, data, file);
                         }
                         catch (Exception ex)
                         {
@@ -262,17 +261,17 @@ namespace Common
                 if ((!fi.Exists) && (fi.Extension.ToLower() == ".jpg"))
                 {
                     FileInfo original = new FileInfo(_baseFile.Directory.FullName + "\\Content\\OnDemandVideo\\" + fi.Name);
-                    if (_o == null)
+                    if (_onDemandVideos == null)
                     {
-                        _o = new Structures.OnDemandVideos(true);
+                        _onDemandVideos = new Structures.OnDemandVideos(true);
                     }
-                    if (_o != null)
+                    if (_onDemandVideos != null)
                     {
-                        for (int x = 0; x < _o.Count; x++)
+                        for (int x = 0; x < _onDemandVideos.Count; x++)
                         {
-                            if ((_o[x].Name + ".jpg") == fi.Name)
+                            if ((_onDemandVideos[x].Name + ".jpg") == fi.Name)
                             {
-                                if (_o[x].External)
+                                if (_onDemandVideos[x].External)
                                 {
                                     if (_sdCard == "")
                                     {
@@ -280,7 +279,7 @@ namespace Common
                                     }
                                     original = new FileInfo(_sdCard + "\\Videos\\" + fi.Name);
                                 }
-                                x = _o.Count;
+                                x = _onDemandVideos.Count;
                             }
                         }
                     }
@@ -427,7 +426,7 @@ namespace Common
                         {
                             response.Content = new Settings().ToString();
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
                             response.Content = "";
                             Console.WriteLine("Error Serializing Settings - Check serialization of new setting type?");
@@ -697,14 +696,14 @@ namespace Common
                     response.Content = GetLocalData(Structures.RequestType.FunctionChangeBeltStatus, dataRequest);
                     break;
                 case Structures.RequestType.API_ChangeBeltStatus:
-                    string[] json = dataRequest.Data.Split(',');
-                    if (json.Length == 2)
+                    string[] beltAndStatus = dataRequest.Data.Split(',');
+                    if (beltAndStatus.Length == 2)
                     {
                         Int64 beltNum = 0;
                         int stat = 0;
-                        if (Int64.TryParse(json[0], out beltNum))
+                        if (Int64.TryParse(beltAndStatus[0], out beltNum))
                         {
-                            if (int.TryParse(json[1], out stat))
+                            if (int.TryParse(beltAndStatus[1], out stat))
                             {
                                 string newDataJson = "{\"status\":" + stat.ToString() + ",\"beltNumber\":" + beltNum.ToString() + "}";
                                 dataRequest.Data = newDataJson;
@@ -816,8 +815,8 @@ namespace Common
                     response.Content = GetLocalData(Structures.RequestType.FunctionAssignGroups, dataRequest);
                     break;
                 case Structures.RequestType.FunctionAssignGroups:
-                    var json2 = new AssignGroupsRequest(dataRequest.Data);
-                    AssignGroups?.Invoke(json2);
+                    var assignGroupsRequest = new AssignGroupsRequest(dataRequest.Data);
+                    AssignGroups?.Invoke(assignGroupsRequest);
                     response.Content = "{\"ok\":true}";
 
                     break;
@@ -881,28 +880,28 @@ namespace Common
             Structures.ZoneMatchForRemote zoneMatch = new Structures.ZoneMatchForRemote();
             // Get Every single class heart / duration info
             zoneMatch.classes = ZoneMatch.GetZoneMatchClasses();
-            Structures.ZoneMatchForAPI zoneforapi = new Structures.ZoneMatchForAPI();
+            Structures.ZoneMatchForAPI zoneMatchForApi = new Structures.ZoneMatchForAPI();
             for (int i = 0; i < zoneMatch.classes.Count; i++)
             {
 
-                Structures.ZoneMatchDetailAPI zaz = new Structures.ZoneMatchDetailAPI();
-                zaz.duration = zoneMatch.classes[i].duration;
-                zaz.guid = zoneMatch.classes[i].guid;
-                zaz.name = zoneMatch.classes[i].name;
+                Structures.ZoneMatchDetailAPI classForApi = new Structures.ZoneMatchDetailAPI();
+                classForApi.duration = zoneMatch.classes[i].duration;
+                classForApi.guid = zoneMatch.classes[i].guid;
+                classForApi.name = zoneMatch.classes[i].name;
 
-                zoneforapi.classes.Add(zaz);
+                zoneMatchForApi.classes.Add(classForApi);
             }
 
-            return zoneforapi.ToString();
+            return zoneMatchForApi.ToString();
         }
 
         private string GetVideosAPIJson()
         {
-            Structures.OnDemandVideos o = new Structures.OnDemandVideos(true);
+            Structures.OnDemandVideos onDemandVideos = new Structures.OnDemandVideos(true);
             Structures.VideosForAPI videos = new Structures.VideosForAPI();
-            for (int i = 0; i < o.Count; i++)
+            for (int i = 0; i < onDemandVideos.Count; i++)
             {
-                videos.Add(new Structures.VideoForAPI(o[i].Name, o[i].Duration, o[i].Guid));
+                videos.Add(new Structures.VideoForAPI(onDemandVideos[i].Name, onDemandVideos[i].Duration, onDemandVideos[i].Guid));
             }
             return videos.ToString();
         }
@@ -1006,12 +1005,12 @@ namespace Common
 
         private bool SaveNameBike(string jsonString)
         {
-            Structures.SpinBikeFromRemoteForName bik;
+            Structures.SpinBikeFromRemoteForName bike;
             DataContractJsonSerializer js = new DataContractJsonSerializer(typeof(Structures.SpinBikeFromRemoteForName));
             try
             {
-                bik = (Structures.SpinBikeFromRemoteForName)js.ReadObject(Utilities.GenerateStreamFromString(jsonString));
-                Utilities.SaveBikeName(bik.bikeID, bik.name);
+                bike = (Structures.SpinBikeFromRemoteForName)js.ReadObject(Utilities.GenerateStreamFromString(jsonString));
+                Utilities.SaveBikeName(bike.bikeID, bike.name);
                 return true;
             }
             catch (Exception ex)
@@ -1296,10 +1295,10 @@ namespace Common
 
         private void CallCustomTimer(string data)
         {
-            Structures.CustomTimerSettings bsc = new Structures.CustomTimerSettings(data);
+            Structures.CustomTimerSettings customTimer = new Structures.CustomTimerSettings(data);
             if (LoadCustomTimer != null)
             {
-                LoadCustomTimer(bsc.Duration, bsc.Interval, bsc.Repeat);
+                LoadCustomTimer(customTimer.Duration, customTimer.Interval, customTimer.Repeat);
             }
         }
 
@@ -1359,19 +1358,19 @@ namespace Common
 
         private string GetAdVideos()
         {
-            if (_o == null)
+            if (_onDemandVideos == null)
             {
-                _o = new Structures.OnDemandVideos(true);
+                _onDemandVideos = new Structures.OnDemandVideos(true);
             }
-            Structures.OnDemandVideosForRemote ovr = new Structures.OnDemandVideosForRemote();
-            for (int i = 0; i < _o.Count; i++)
+            Structures.OnDemandVideosForRemote videosForRemote = new Structures.OnDemandVideosForRemote();
+            for (int i = 0; i < _onDemandVideos.Count; i++)
             {
-                if (_o[i].Duration < 180)
+                if (_onDemandVideos[i].Duration < 180)
                 {
-                    ovr.Add(_o[i]);
+                    videosForRemote.Add(_onDemandVideos[i]);
                 }
             }
-            return ovr.ToString();
+            return videosForRemote.ToString();
         }
 
         private class Session

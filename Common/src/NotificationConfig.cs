@@ -38,7 +38,6 @@ namespace Common
         public static NotificationConfig FromSettingsString(string json)
         {
             DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(NotificationConfig));
-            Stream s = null;
             NotificationConfig result = null;
             try
             {
@@ -48,7 +47,6 @@ namespace Common
                 });
             }
             catch (System.Exception) { }
-            finally { s?.Dispose(); }
             return result;
         }
 

@@ -20,9 +20,8 @@ namespace Common
         {
             try
             {
-                Assembly _assembly = Assembly.GetExecutingAssembly();
-                var res = _assembly.GetManifestResourceNames();
-                return _assembly.GetManifestResourceStream(resourceKey);
+                Assembly assembly = Assembly.GetExecutingAssembly();
+                return assembly.GetManifestResourceStream(resourceKey);
             }
             catch (Exception ex)
             {

@@ -106,15 +106,12 @@ namespace Common
                     case Settings.SettingsType.ClassSummaryHighlight:
                         // Unlike the other enum cases, these entries are localized resource keys
                         // rather than enum names.
-                        var highlights = Enum.GetValues(typeof(ClassSummaryHighlight)).Cast<ClassSummaryHighlight>().Select(item => ClassSummaryHighlightMethods.LocalizedResourceKey(item)).ToArray();
-                        return highlights;
+                        return Enum.GetValues(typeof(ClassSummaryHighlight)).Cast<ClassSummaryHighlight>().Select(item => ClassSummaryHighlightMethods.LocalizedResourceKey(item)).ToArray();
                     case Settings.SettingsType.ScaleComPort:
                         // Read from the machine each time, so the list can change between reads.
-                        var ports = Utilities.GetComPorts();
-                        return ports;
+                        return Utilities.GetComPorts();
                     case Settings.SettingsType.Language:
-                        var langs = new Structures.Languages().Codes;
-                        return langs;
+                        return new Structures.Languages().Codes;
                     case Settings.SettingsType.ShowHearts:
                         // Sized directly from the enum length. Each entry is the member name.
                         var showHearts = new object[Enum.GetValues(typeof(Structures.RainingHeartsSetting)).Length];

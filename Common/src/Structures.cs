@@ -273,7 +273,6 @@ namespace Common {
 					}
 				}
 			}
-			internal string _content;
 			internal string Content;
 			internal byte[] Bytes;
 			internal DateTime Modified;

@@ -143,7 +143,7 @@ namespace Common
 
         internal static int CalculateMaxHR(int age)
         {
-            return (int)(211.0 - 0.64 * (float)age);
+            return (int)(211.0 - 0.64 * age);
         }
 
         public static int CalculateMEPs(long[] zoneTicks)

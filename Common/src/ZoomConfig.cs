@@ -22,7 +22,7 @@ namespace Common
     /// <summary>
     /// Claims carried in the token body. SdkKey and AppKey both receive ClientId.
     /// </summary>
-    internal class JwtPaylod
+    internal class JwtPayload
     {
         [JsonProperty("sdkKey")] public string SdkKey { get; set; }
         [JsonProperty("appKey")] public string AppKey { get; set; }
@@ -70,7 +70,7 @@ namespace Common
                     Algorithm = "HS256",
                     Type = "JWT"
                 };
-                JwtPaylod payload = new JwtPaylod()
+                JwtPayload payload = new JwtPayload()
                 {
                     SdkKey = ClientId,
                     AppKey = ClientId,
@@ -114,7 +114,6 @@ namespace Common
         public static ZoomConfig FromSettingsString(string json)
         {
             DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(ZoomConfig));
-            Stream s = null;
             ZoomConfig result = null;
             try
             {
@@ -124,7 +123,6 @@ namespace Common
                 });
             }
             catch (System.Exception) { }
-            finally { s?.Dispose(); }
             return result;
         }
 

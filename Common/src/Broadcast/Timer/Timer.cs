@@ -26,9 +26,9 @@ namespace Common.Broadcast.Timer
             var stream = new MemoryStream(data);
             // Returns null when the JSON does not deserialize as a Timer; malformed input throws
             // from ReadObject.
-            var belt = new DataContractJsonSerializer(typeof(Timer)).ReadObject(stream) as Timer;
+            var timer = new DataContractJsonSerializer(typeof(Timer)).ReadObject(stream) as Timer;
             stream.Close();
-            return belt;
+            return timer;
         }
 
         internal byte[] ToByteArray()

@@ -2,7 +2,7 @@ namespace Common.Broadcast.Timer {
     public class TimerBroadcastReceiver {
         private readonly TransportMethod transportMethod;
 
-        public delegate void TimerReceivedHandler(IBroadcastableTimer belt);
+        public delegate void TimerReceivedHandler(IBroadcastableTimer timer);
 
         /// <summary>
         /// Public field rather than event; callers may overwrite other subscribers by assigning.

@@ -50,16 +50,15 @@ namespace ZenlaZo
 
                     if (json != "")
                     {
-                        System.Runtime.Serialization.Json.DataContractJsonSerializer dics = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(Directories));
+                        System.Runtime.Serialization.Json.DataContractJsonSerializer serializer = new System.Runtime.Serialization.Json.DataContractJsonSerializer(typeof(Directories));
                         try
                         {
-                            Directories json_file = (Directories)dics.ReadObject(Utilities.GenerateStreamFromString(json));
+                            Directories loaded = (Directories)serializer.ReadObject(Utilities.GenerateStreamFromString(json));
 
-                            if (json_file.directories != null)
+                            if (loaded.directories != null)
                             {
-                                directories = json_file.directories;
+                                directories = loaded.directories;
                             }
-                            json_file = null;
                         }
                         catch (Exception e)
                         {

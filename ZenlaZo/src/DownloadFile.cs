@@ -127,14 +127,12 @@ namespace ZenlaZo
                             byte[] buffer = new byte[16384];
                             int read = 1;
                             long current = 0;
-                            int i = 0;
                             while (read > 0)
                             {
                                 read = rf.Read(buffer, 0, buffer.Length);
                                 current += read;
                                 writer.Write(buffer, 0, read);
                                 writer.Flush();
-                                i++;
 
                                 // Progress counts bytes already on disk plus bytes received, e.g.
                                 // start 4,000,000 + current 1,000,000 of 10,000,000 gives 50. With

@@ -107,6 +107,7 @@ namespace Telletro.Tests
         [Fact]
         public void BikesAreSavedLoadedRenamedAndDeleted()
         {
+            Directory.CreateDirectory(Config.BikeDataPath);
             Directory.Delete(Config.BikeDataPath, true);
 
             Assert.Equal("Bike1", Utilities.LoadBikeName(8));
